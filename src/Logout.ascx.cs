@@ -5,6 +5,6 @@ using System.Web.UI.WebControls;
 /// <summary>
 /// Empty code-behind. All of the logout control's behaviour is in its markup.
 /// </summary>
-public class Controles_Logout
+public class Controles_Logout : UserControl
 {
 }

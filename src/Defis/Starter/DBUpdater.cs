@@ -307,7 +307,7 @@ namespace Defis.Starter
 
                 // The server is started only when it is reported as not running. Any other state
                 // is left untouched.
-                if (DefisDatabase.GetServerState(false) == ProgresServerState.notRunning)
+                if (DefisDatabase.GetServerState(false) == ProgresServerState.NOT_RUNNING)
                 {
                     DefisDatabase.Start();
                 }

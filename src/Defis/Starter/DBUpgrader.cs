@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Diagnostics;
 using Quatevia.Tools;
-using Quatevia.Data;
 using Defis.Server;
 using ComponentAce.Compression.Archiver;
 using ComponentAce.Compression.ZipForge;
