@@ -35,16 +35,18 @@ namespace Defis.Tests
 		[Fact]
 		public void ScriptsRunOnceEachAfterTheServerIsStarted()
 		{
-			AddScript("1.0.0.1-table.sql", "CREATE TABLE t (v int)");
-			AddScript("1.0.0.2-row.sql", "INSERT INTO t VALUES (1)");
+			AddScript("1.0.0.8-table.sql", "CREATE TABLE t (v int)");
+			AddScript("1.0.0.9-row.sql", "INSERT INTO t VALUES (1)");
 
 			Assert.False(ProcessFiles());
-			Assert.Equal("0.0.0.0-version.sql 1.0.0.1-table.sql 1.0.0.2-row.sql", PostgresFixture.Scalar("SELECT string_agg(filename, ' ' ORDER BY filename) FROM version WHERE state"));
+			Assert.Equal("0.0.0.0-version.sql 1.0.0.8-table.sql 1.0.0.9-row.sql", PostgresFixture.Scalar("SELECT string_agg(filename, ' ' ORDER BY filename) FROM version WHERE state"));
 
-			AddScript("1.0.0.3-row.sql", "INSERT INTO t VALUES (3)");
+			// Versions compare part by part: 1.0.0.20, then 1.0.0.100, both after 1.0.0.9.
+			AddScript("1.0.0.20-column.sql", "ALTER TABLE t ADD w int");
+			AddScript("1.0.0.100-row.sql", "INSERT INTO t VALUES (3, 3)");
 			Assert.False(ProcessFiles());
 			Assert.Equal("1 3", PostgresFixture.Scalar("SELECT string_agg(v::text, ' ' ORDER BY v) FROM t"));
-			Assert.Equal(4L, PostgresFixture.Scalar("SELECT count(*) FROM version WHERE state"));
+			Assert.Equal(5L, PostgresFixture.Scalar("SELECT count(*) FROM version WHERE state"));
 		}
 
 		[Fact]
@@ -54,9 +56,20 @@ namespace Defis.Tests
 			AddScript("1.0.0.2-after.sql", "CREATE TABLE after_failure (v int)");
 
 			Assert.True(ProcessFiles());
-			Assert.Equal("1.0.0.1-fails.sql", PostgresFixture.Scalar("SELECT filename FROM version WHERE NOT state AND message <> ''"));
+			Assert.Equal("1.0.0.1-fails.sql", PostgresFixture.Scalar("SELECT filename FROM version WHERE NOT state AND message LIKE '%\"missing\"%'"));
 			Assert.Equal(0L, PostgresFixture.Scalar("SELECT count(*) FROM version WHERE filename = '1.0.0.2-after.sql'"));
 			Assert.Equal(DBNull.Value, PostgresFixture.Scalar("SELECT to_regclass('after_failure')"));
+		}
+
+		[Fact]
+		public void UnreachableServerOrScriptsFolderIsAFailure()
+		{
+			new DefisServerConfiguration { DataBasePath = install + "/missing" }.Save();
+			Assert.True(ProcessFiles());
+
+			new DefisServerConfiguration { DataBasePath = install }.Save();
+			Directory.Delete(delta, true);
+			Assert.True(ProcessFiles());
 		}
 
 		public void Dispose()

@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Threading;
+using System.Threading.Tasks;
 using Defis.Server;
 using Defis.Starter;
+using Npgsql;
 using Xunit;
 
 namespace Defis.Tests
@@ -32,8 +35,20 @@ namespace Defis.Tests
 			PostgresFixture.PgCtl(install, "start -w");
 			PostgresFixture.Scalar("CREATE TABLE kept (v int); INSERT INTO kept VALUES (42)");
 			string oldVersion = File.ReadAllText(install + "/data/defis/PG_VERSION").Trim();
+			// Left over from an earlier run.
+			Directory.CreateDirectory(install + "/tempzip/share");
 
-			Assert.True(ProcessUpgrade());
+			// The dump waits for the lock past twenty seconds: the server is stopped only after it.
+			using (NpgsqlConnection locking = new NpgsqlConnection(PostgresFixture.ConnectionString))
+			{
+				locking.Open();
+				NpgsqlTransaction transaction = locking.BeginTransaction();
+				new NpgsqlCommand("LOCK TABLE kept", locking, transaction).ExecuteNonQuery();
+				Task<bool> upgrade = Task.Run(() => ProcessUpgrade());
+				Thread.Sleep(25000);
+				transaction.Commit();
+				Assert.True(upgrade.Result);
+			}
 
 			Assert.True(File.Exists(install + "/" + oldVersion + ".zip"));
 			Assert.False(Directory.Exists(install + "/tempzip"));
@@ -53,16 +68,38 @@ namespace Defis.Tests
 			Assert.Empty(Directory.GetFiles(install, "*.zip"));
 		}
 
-		[Fact]
-		public void FailedDumpKeepsTheOldServer()
+		/// <summary>
+		/// With the new server's archive given, the dump fails; without it, nothing is done.
+		/// </summary>
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void FailedDumpOrMissingArchiveKeepsTheOldServer(bool archiveGiven)
 		{
-			File.Delete(install + "/bin/pg_dump.exe");
+			if (archiveGiven)
+			{
+				ZipServer(install, Path.Combine(full, "server.zip"));
+				File.Delete(install + "/bin/pg_dump.exe");
+			}
 
 			Assert.False(ProcessUpgrade());
 
 			Assert.True(File.Exists(install + "/bin/pg_ctl.exe"));
 			Assert.True(File.Exists(install + "/data/defis/PG_VERSION"));
 			Assert.Empty(Directory.GetFiles(install, "*.zip"));
+		}
+
+		[Fact]
+		public void FailedArchiveOfTheOldServerStopsTheUpgrade()
+		{
+			ZipServer(install, Path.Combine(full, "server.zip"));
+			// A file that cannot be read into the archive.
+			TestEnvironment.Run("ln", "-s missing " + install + "/bin/unreadable");
+
+			Assert.False(ProcessUpgrade());
+
+			Assert.True(File.Exists(install + "/bin/pg_ctl.exe"));
+			Assert.True(File.Exists(install + "/data/defis/PG_VERSION"));
 		}
 
 		/// <summary>

@@ -15,6 +15,10 @@ namespace Defis.Starter
         public System.Threading.Thread checkUpdates; 
         public System.Threading.Thread checkDEFISProcess;
         public System.Threading.Thread scheduleDBBackupProcess;
+        /// <summary>
+        /// The single-instance mutex, held until the application exits.
+        /// </summary>
+        System.Threading.Mutex singleInstanceMutex;
 
 
 
@@ -41,11 +45,9 @@ namespace Defis.Starter
                 {
                     // l'application démarre
                     DefisStarter.StartAllProcesses();
-                    // The mutex is released once StartAllProcesses returns, and the
-                    // single-instance check relies on it still being held. If StartAllProcesses
-                    // returns before the application closes, a second instance started after that
-                    // point passes the check.
-                    mutex.ReleaseMutex();
+                    // StartAllProcesses returns once its threads run: the mutex stays held until
+                    // the application exits, so that a later instance fails the check.
+                    singleInstanceMutex = mutex;
                  
 
                 }
@@ -60,6 +62,15 @@ namespace Defis.Starter
                 
             }
             
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            if (singleInstanceMutex != null)
+            {
+                singleInstanceMutex.ReleaseMutex();
+            }
+            base.OnExit(e);
         }
 
         private void Application_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)

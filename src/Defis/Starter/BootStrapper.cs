@@ -59,8 +59,6 @@ namespace Defis.Starter
 
         private static String MONITOR_DEFIS_SERVICE_NAME = "MonitorDEFIS";
 
-        Defis.ServiceClient.DefisServiceReference.DefiServerServiceLocalClient DefisLocal;
-
         private bool erreurDansLaMiseAJourDeLaBase = false;
 
         private bool IsDBInstalled = false;
@@ -428,14 +426,15 @@ namespace Defis.Starter
             // RelanceDefis reads apdaiteAvailableNeedToRestart when the server process disappears,
             // and restarts the launcher instead of the server. needToCheckUpdate is cleared so
             // CheckUpdates does not start a second download.
+            // A failed or cancelled download installed nothing: the server keeps running.
+            if (args.Error != null || args.Cancelled) return;
             needToCheckUpdate = false; apdaiteAvailableNeedToRestart = true;
             try
             {
                 String passWordAdmin = cryptographyAlgo.Decrypt(EncryptedPassword);
-                // Both locals refer to the same client. DefisLocalT is the copy disposed in
-                // finally, so a later reassignment of the DefisLocal field by another thread does
-                // not change which client is closed here.
-                Defis.ServiceClient.DefisServiceReference.DefiServerServiceLocalClient DefisLocalT = DefisLocal = Defis.ServiceClient.DefisServiceClientProvider.GetLocalDefisServiceClient("admin", passWordAdmin);
+                // Both locals refer to the same client, which this thread alone uses. DefisLocalT is
+                // the copy disposed in finally.
+                Defis.ServiceClient.DefisServiceReference.DefiServerServiceLocalClient DefisLocal = Defis.ServiceClient.DefisServiceClientProvider.GetLocalDefisServiceClient("admin", passWordAdmin), DefisLocalT = DefisLocal;
                 try
                 {
                     // A request is sent only on a usable channel. A Closing, Closed or Faulted
@@ -511,10 +510,8 @@ namespace Defis.Starter
                 // Cas des backup lancé au premier démarrage alors que la base n'est pas encore installé
             }
 
-            // This sets the flag back to true even if the update handler cleared it earlier. The
-            // backup loop below and CheckUpdates share the same flag, so clearing it stops both
+            // The backup loop below and CheckUpdates share the same flag, so clearing it stops both
             // threads.
-            needToCheckUpdate = true;
             while (needToCheckUpdate)
             {
                 try
@@ -540,7 +537,7 @@ namespace Defis.Starter
                             minuteBackupPaidRecord = (int)configurationDefis.DBBackupPaidRecordMinute;
 
                         string passWordAdmin = cryptographyAlgo.Decrypt(EncryptedPassword);
-                        Defis.ServiceClient.DefisServiceReference.DefiServerServiceLocalClient DefisLocalT = DefisLocal = Defis.ServiceClient.DefisServiceClientProvider.GetLocalDefisServiceClient("admin", passWordAdmin);
+                        Defis.ServiceClient.DefisServiceReference.DefiServerServiceLocalClient DefisLocal = Defis.ServiceClient.DefisServiceClientProvider.GetLocalDefisServiceClient("admin", passWordAdmin), DefisLocalT = DefisLocal;
                         try
                         {
                             if ((DefisLocal.State != CommunicationState.Closing) && (DefisLocal.State != CommunicationState.Closed) && (DefisLocal.State != CommunicationState.Faulted))
@@ -562,7 +559,7 @@ namespace Defis.Starter
                                         break;
 
                                     case ArchivePeriodicity.Weekly:
-                                        if (DateTime.Now.DayOfWeek == getDayOfWeek(configurationDefis.DBBackupDay) && DateTime.Now.Hour == hourBackupPaidRecord && DateTime.Now.Minute == minuteBackupPaidRecord)
+                                        if (DateTime.Now.DayOfWeek == getDayOfWeek(configurationDefis.DBBackupPaidRecordDay) && DateTime.Now.Hour == hourBackupPaidRecord && DateTime.Now.Minute == minuteBackupPaidRecord)
                                         {
                                             while (DefisLocal.GetServerState("admin", passWordAdmin).Equals("Integrating"))
                                             {
@@ -578,7 +575,7 @@ namespace Defis.Starter
                                         // the month. Example: an index of 30 means day 31; in a
                                         // 30-day April that is over the limit, so it runs on April
                                         // 30.
-                                        if (configurationDefis.DBBackupDay + 1 > System.DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month))
+                                        if (configurationDefis.DBBackupPaidRecordDay + 1 > System.DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month))
                                         {
                                             if (DateTime.Now.Day == System.DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month)
                                                && DateTime.Now.Hour == hourBackupPaidRecord && DateTime.Now.Minute == minuteBackupPaidRecord)
@@ -622,7 +619,7 @@ namespace Defis.Starter
                             minuteBackup = (int)configurationDefis.DBBackupMinute;
 
                         string passWordAdmin = cryptographyAlgo.Decrypt(EncryptedPassword);
-                        Defis.ServiceClient.DefisServiceReference.DefiServerServiceLocalClient DefisLocalT = DefisLocal = Defis.ServiceClient.DefisServiceClientProvider.GetLocalDefisServiceClient("admin", passWordAdmin);
+                        Defis.ServiceClient.DefisServiceReference.DefiServerServiceLocalClient DefisLocal = Defis.ServiceClient.DefisServiceClientProvider.GetLocalDefisServiceClient("admin", passWordAdmin), DefisLocalT = DefisLocal;
                         try
                         {
                             if ((DefisLocal.State != CommunicationState.Closing) && (DefisLocal.State != CommunicationState.Closed) && (DefisLocal.State != CommunicationState.Faulted))
@@ -756,7 +753,7 @@ namespace Defis.Starter
         /// <summary>
         /// Runs pg_dump from the database's own bin folder. It does nothing when DataBasePath is
         /// empty, or when the backup folder cannot be found or created. Failures in the dump launch
-        /// are logged and rethrown.
+        /// or in pg_dump itself are logged and rethrown.
         /// </summary>
         private void BackupDatabase()
         {
@@ -791,9 +788,13 @@ namespace Defis.Starter
                         process.StartInfo.UseShellExecute = false;
                         process.StartInfo.CreateNoWindow = true;
                         process.Start();
-                        // The wait blocks until pg_dump ends. The exit code is not read, so "OK"
-                        // is logged whenever the process could be started.
+                        // The wait blocks until pg_dump ends. A failed dump is logged as KO and
+                        // rethrown, like a failed launch.
                         process.WaitForExit();
+                        if (process.ExitCode != 0)
+                        {
+                            throw new Exception(String.Format("pg_dump s'est terminé avec le code {0}", process.ExitCode));
+                        }
                         eventLog.Push(new DefisStarterEvent(DefisStarterEventType.BackupRestore, DateTime.Now, "OK", String.Format("Le backup s'est correctement déroulé : {0}", FileBackupName), String.Empty));
                     }
                     catch (Exception ex)
@@ -839,12 +840,13 @@ namespace Defis.Starter
 
                 try
                 {
-                    // true here means an error. An exception is swallowed and leaves the flag
-                    // false, so the server still starts.
+                    // true here means an error. An exception counts as an error too, so the
+                    // server is not started.
                     erreurDansLaMiseAJourDeLaBase = dbUpdater.processFiles();
                 }
                 catch
                 {
+                    erreurDansLaMiseAJourDeLaBase = true;
                 }
             }
 
@@ -1148,10 +1150,8 @@ namespace Defis.Starter
                 }
                 catch (Exception ex)
                 {
-                    eventLog.Push(new DefisStarterEvent(DefisStarterEventType.Exception, DateTime.Now, "Exception", String.Format("ERREUR de Defis.Starter : {0}", ex.Message), string.Empty));
-                    // logErrorMessage throws, so this exception leaves the loop and ends the
-                    // thread. The shutdown lines after the loop do not run.
-                    logErrorMessage("Exception", "Erreur", string.Format("ERREUR de Defis.Starter : {0}", ex.Message), ex.StackTrace);
+                    // The error is logged and the watcher goes on with its next check.
+                    eventLog.Push(new DefisStarterEvent(DefisStarterEventType.Exception, DateTime.Now, "Exception", String.Format("ERREUR de Defis.Starter : {0}", ex.Message), ex.StackTrace));
                 }
                 Thread.Sleep(DelaiScanProcessusDefis * 1000);
             }

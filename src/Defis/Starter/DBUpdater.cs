@@ -71,11 +71,11 @@ namespace Defis.Starter
 
             NpgsqlConnection cnn = new NpgsqlConnection("Server=127.0.0.1;Port=5432;User Id=postgres;Password=" + b + ";Database=defis;");
             var db = new Defis.Server.defis(cnn);
-            db.OpenConnection();
             string oldVersion = null;
 
             try
             {
+                db.OpenConnection();
                 // détermine la version actuelle dans la base (la plus élevée et activée)
                 try
                 {
@@ -117,9 +117,14 @@ namespace Defis.Starter
                 // Only files ending in .sql are picked up. Subdirectories are not searched.
                 System.IO.FileInfo[] fileInfoArray = RepertoireScripts.GetFiles("*.sql");
 
-                // The sorted list sets the run order: scripts run in ordinal file-name order.
-                // Names are unique within one directory, so Add never meets a duplicate key.
-                SortedList<string, FileInfo> instScripts = new SortedList<string, FileInfo>();
+                // The sorted list sets the run order: scripts run in version order, then in ordinal
+                // file-name order. Names are unique within one directory, so Add never meets a
+                // duplicate key.
+                SortedList<string, FileInfo> instScripts = new SortedList<string, FileInfo>(Comparer<string>.Create((first, second) =>
+                {
+                    int order = ScriptVersion(first).CompareTo(ScriptVersion(second));
+                    return order != 0 ? order : string.CompareOrdinal(first, second);
+                }));
 
                 instalLog.WriteLine("Parcours des scripts");
                 // traitement des fichiers sql supérieurs à la version actuelle
@@ -128,7 +133,7 @@ namespace Defis.Starter
                     instalLog.WriteLine("Traitement du script : " + fileInfo.Name);
                     if (oldVersion != null)
                     {
-                        if (fileInfo.Name.CompareTo(oldVersion) >= 0)
+                        if (ScriptVersion(fileInfo.Name).CompareTo(new Version(oldVersion)) >= 0)
                         {
                             instalLog.WriteLine("script plus récent ou égal");
                             // A script already recorded with state TRUE is never re-run. A script
@@ -214,6 +219,7 @@ namespace Defis.Starter
                 {
                     eventLog.Push(new DefisStarterEvent(DefisStarterEventType.Update, DateTime.Now, "ERREUR ProcessFiles", ex.Message, null));
                 }
+                enCours = true;
             }
             finally
             {
@@ -239,12 +245,13 @@ namespace Defis.Starter
         /// </summary>
         private void processFile(System.IO.FileInfo fileToProcess, Defis.Server.defis db)
         {
+            System.IO.StreamReader reader = null;
             try
             {
                 instalLog.WriteLine("Début processFile : " + fileToProcess.Name);
                 // Each statement block ends at a line containing '@', and that line is part of the
                 // block. Text after the last '@' is never executed.
-                System.IO.StreamReader reader = new System.IO.StreamReader(fileToProcess.FullName);
+                reader = new System.IO.StreamReader(fileToProcess.FullName);
                 string input, nextquerie = string.Empty;
 
 
@@ -284,8 +291,25 @@ namespace Defis.Starter
                 instalLog.WriteLine("exception dans ProcessFile");
                 instalLog.WriteLine("ERREUR ProcessFile: " + ex.Message);
                 this.eventLog.Push(new DefisStarterEvent(DefisStarterEventType.Update, DateTime.Now, "ERREUR ProcessFile: " + Path.GetFileName(fileToProcess.FullName), ex.Message, null));
+                // The caller rolls the script back and records the failure.
+                throw;
+            }
+            finally
+            {
+                if (reader != null)
+                {
+                    reader.Close();
+                }
             }
 
+        }
+
+        /// <summary>
+        /// The version that starts a script's name, e.g. 1.0.0.10 for "1.0.0.10-table.sql".
+        /// </summary>
+        private static Version ScriptVersion(string fileName)
+        {
+            return new Version(fileName.Split(new Char[] { '-' })[0]);
         }
 
 

@@ -109,6 +109,14 @@ namespace Defis.Starter
 					}
 				}
 
+				// Without the new server's archive, the old server is left as it is.
+				if (ZipNewPostgres == null)
+				{
+					upgradeLog.WriteLine("Archive du nouveau serveur introuvable");
+					eventLog.Push(new DefisStarterEvent(DefisStarterEventType.ERREUR_MIGRATION_SERVEUR_BASE_DONNE, DateTime.Now, "Archive du nouveau serveur introuvable", string.Empty, string.Empty));
+					return false;
+				}
+
 				// The server must be running for pg_dump, so it is started first if needed and its
 				// state read again afterwards.
 				if (GetServerState(databasesPathO, serverStarterO) != Defis.Server.ProgresServerState.RUNNING)
@@ -223,6 +231,9 @@ namespace Defis.Starter
 			upgradeLog.WriteLine("Création d'un répertoire temporaire de zippage " + serverPath + "\\tempzip");
 			if (Directory.Exists(serverPath + "\\tempzip"))
 			{
+				// Folders left there by an earlier run go back first, so that only an empty folder
+				// is deleted.
+				CopyFromTempDir(tempPath, serverPath);
 				Directory.Delete(serverPath + "\\tempzip");
 			}
 			// Recrée le répertoire temporaire du zip
@@ -239,10 +250,22 @@ namespace Defis.Starter
 			}
 
 			int moveCount = 0;
-			// Repeats until every folder has moved, since a move can fail while files are still
-			// locked after the server stops; a folder that never moves keeps this loop running.
+			int passCount = 0;
+			Exception moveError = null;
+			// Repeats, once a second, until every folder has moved, since a move can fail while
+			// files are still locked after the server stops; after twenty seconds, the moved folders
+			// go back and the upgrade stops.
 			while (moveCount < repertoiresVisibileCount)
 			{
+				if (passCount++ == 20)
+				{
+					CopyFromTempDir(tempPath, serverPath);
+					throw new IOException("Déplacement impossible des répertoires de l'ancien serveur", moveError);
+				}
+				if (passCount > 1)
+				{
+					System.Threading.Thread.Sleep(1000);
+				}
 				foreach (String rep in Directory.GetDirectories(serverPath))
 				{
 					DirectoryInfo RepJeton = new DirectoryInfo(rep);
@@ -253,14 +276,17 @@ namespace Defis.Starter
 							Directory.Move(rep, tempPath + "\\" + RepJeton.Name);
 							moveCount++;
 						}
-						catch { }
+						catch (Exception exMove)
+						{
+							moveError = exMove;
+						}
 					}
 				}
 			}
 
+			ZipForge zip = new ZipForge();
 			try
 			{
-				ZipForge zip = new ZipForge();
 				zip.FileName = serverPath + "\\" + oldVersionPostgres + ".zip";
 				zip.OpenArchive(FileMode.Create);
 				zip.CompressionLevel = ComponentAce.Compression.Archiver.CompressionLevel.Fastest;
@@ -303,11 +329,13 @@ namespace Defis.Starter
 			}
 			catch (Exception exGzip)
 			{
-				// On a zip failure the folders are moved back to serverPath so the old server
-				// layout is restored.
+				// On a zip failure the archive is closed and the folders are moved back to
+				// serverPath so the old server layout is restored; the upgrade then stops.
+				zip.Dispose();
 				CopyFromTempDir(tempPath, serverPath);
 				upgradeLog.WriteLine("Erreur dans la création du zip " + serverPath + "\\" + oldVersionPostgres + ".zip");
 				eventLog.Push(new DefisStarterEvent(DefisStarterEventType.ERREUR_MIGRATION_SERVEUR_BASE_DONNE, DateTime.Now, "Erreur dans la création du zip " + serverPath + "\\" + oldVersionPostgres + ".zip", exGzip.Message, exGzip.StackTrace));
+				throw;
 			}
 
 			if (Directory.Exists(serverPath + "\\tempzip") && File.Exists(serverPath + "\\" + oldVersionPostgres + ".zip"))
@@ -363,9 +391,8 @@ namespace Defis.Starter
 				restorePGSQL.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
 
 				restorePGSQL.Start();
-				// Waits at most 20 seconds; a longer restore keeps running after this returns and
-				// the result is not checked.
-				restorePGSQL.WaitForExit(20000);
+				// Waits for the whole restore; its result is not checked.
+				restorePGSQL.WaitForExit();
 				upgradeLog.WriteLine("Restauration de la base de données.");
 				return true;
 			}
@@ -444,11 +471,10 @@ namespace Defis.Starter
 				dumpPGSQLDB.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
 
 				dumpPGSQLDB.Start();
-				dumpPGSQLDB.WaitForExit(20000);
+				dumpPGSQLDB.WaitForExit();
 				upgradeLog.WriteLine("Création d'une sauvegarde de la base de données Defis.");
-				// Success is judged by the file existing, not by the exit code; a dump still
-				// running after 20 seconds may leave a partial file.
-				return File.Exists(backupPathFilenameO);
+				// Success is judged by the exit code of the finished dump and the file existing.
+				return dumpPGSQLDB.ExitCode == 0 && File.Exists(backupPathFilenameO);
 			}
 			else
 			{
@@ -479,8 +505,9 @@ namespace Defis.Starter
 		protected void DoStopServer(string databasesPath, string serverStarter)
 		{
 			string workDir = " -D " + '\"' + databasesPath + '\"';
-			// Fast mode rolls back open sessions instead of waiting for clients to disconnect.
-			string argumentsDir = "stop -m fast -W" + workDir;
+			// Fast mode rolls back open sessions instead of waiting for clients to disconnect; -w
+			// waits until the server has stopped.
+			string argumentsDir = "stop -m fast -w" + workDir;
 
 			Process processStarter = new Process();
 			processStarter.StartInfo.FileName = serverStarter;
@@ -524,8 +551,10 @@ namespace Defis.Starter
 
 				//on attend l'exécution complète de la commande "pg_ctl status"
 				processStarter.WaitForExit();
+				int exitCode = processStarter.ExitCode;
+				processStarter.Dispose();
 				//bloc qui précise l'état du serveur en fonction du code de retour de la comande "pg_ctl status"
-				switch (processStarter.ExitCode)
+				switch (exitCode)
 				{
 					default:
 					{
