@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.IO.Compression;
-using System.Threading;
 using System.Threading.Tasks;
 using Defis.Server;
 using Defis.Starter;
@@ -27,7 +26,7 @@ namespace Defis.Tests
 		}
 
 		[Fact]
-		public void UpgradeMovesToTheNewServerAndRestoresTheData()
+		public async Task UpgradeMovesToTheNewServerAndRestoresTheData()
 		{
 			string fresh = PostgresFixture.NewInstall();
 			ZipServer(fresh, Path.Combine(full, "server.zip"));
@@ -45,9 +44,9 @@ namespace Defis.Tests
 				NpgsqlTransaction transaction = locking.BeginTransaction();
 				new NpgsqlCommand("LOCK TABLE kept", locking, transaction).ExecuteNonQuery();
 				Task<bool> upgrade = Task.Run(() => ProcessUpgrade());
-				Thread.Sleep(25000);
+				await Task.Delay(25000);
 				transaction.Commit();
-				Assert.True(upgrade.Result);
+				Assert.True(await upgrade);
 			}
 
 			Assert.True(File.Exists(install + "/" + oldVersion + ".zip"));
