@@ -46,7 +46,7 @@ namespace Defis.Starter
 
         private ServiceController monitorDefisService;
         
-        public Boolean apdaiteAvailableNeedToRestart = false;
+        public Boolean updateAvailableNeedToRestart = false;
 
         // 10 Seconds 
         private int DelaiScanProcessusDefis = 10;
@@ -423,12 +423,12 @@ namespace Defis.Starter
         private void CurrentDeployment_UpdateCompleted(object sender, AsyncCompletedEventArgs args)
         {
             // This runs when a ClickOnce update has been downloaded. The watcher thread in
-            // RelanceDefis reads apdaiteAvailableNeedToRestart when the server process disappears,
+            // RelanceDefis reads updateAvailableNeedToRestart when the server process disappears,
             // and restarts the launcher instead of the server. needToCheckUpdate is cleared so
             // CheckUpdates does not start a second download.
             // A failed or cancelled download installed nothing: the server keeps running.
             if (args.Error != null || args.Cancelled) return;
-            needToCheckUpdate = false; apdaiteAvailableNeedToRestart = true;
+            needToCheckUpdate = false; updateAvailableNeedToRestart = true;
             try
             {
                 String passWordAdmin = cryptographyAlgo.Decrypt(EncryptedPassword);
@@ -453,7 +453,7 @@ namespace Defis.Starter
                         // If the channel cannot be used, no shutdown request is sent and the
                         // restart flag is cleared. Watching also stops, so the watcher loop ends
                         // without restarting anything.
-                        apdaiteAvailableNeedToRestart = false; needToCheckDefis = false;
+                        updateAvailableNeedToRestart = false; needToCheckDefis = false;
                     }
 
                 }
@@ -1091,7 +1091,7 @@ namespace Defis.Starter
                         // When an update is pending, the server stopped because of the shutdown
                         // request. The starter restarts itself to run the new version instead of
                         // restarting the old server.
-                        if (apdaiteAvailableNeedToRestart == true)
+                        if (updateAvailableNeedToRestart == true)
                         {
                             needToCheckUpdate = false; needToCheckDefis = false;
                             // Restart launches a new instance. Skipping it while a second starter
