@@ -63,7 +63,6 @@ namespace Defis.Starter
 
         private bool IsDBInstalled = false;
         private DefisStarterEventLog eventLog;
-        // STMT_P03-22
         public bool needToCheckDefis = true;
         public bool needToCheckUpdate = true;
 
@@ -468,7 +467,6 @@ namespace Defis.Starter
             }
         }
       
-        //STMT_P03-14
         private void CheckUpdates()
         {
             while (needToCheckUpdate)
@@ -829,7 +827,6 @@ namespace Defis.Starter
         }
 
 
-        //STMT_P03-15
         private void UpdateDatabase()
         {
             if (ApplicationDeployment.IsNetworkDeployed)
@@ -1071,7 +1068,6 @@ namespace Defis.Starter
             return defisStarterCount > 1;
         }
 
-        // STMT_P03-08
         /* Méthode qui vérifie le processus Defis, et qui le démarre s'il est arrêté. */
         public void RelanceDefis()
         {
@@ -1085,7 +1081,6 @@ namespace Defis.Starter
             {
                 try
                 {
-                    // STMT_P03-11
                     if (!isDefisRunning())
                     {
                         // When an update is pending, the server stopped because of the shutdown
@@ -1139,7 +1134,6 @@ namespace Defis.Starter
                             }
                             else
                             {
-                                //STMT_P03-13
                                 needToCheckDefis = false; needToCheckUpdate = false;
                                 // An empty ExitCode is treated as a deliberate stop, so the
                                 // starter exits too instead of relaunching.
