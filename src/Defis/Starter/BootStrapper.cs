@@ -431,9 +431,8 @@ namespace Defis.Starter
             try
             {
                 String passWordAdmin = cryptographyAlgo.Decrypt(EncryptedPassword);
-                // Both locals refer to the same client, which this thread alone uses. DefisLocalT is
-                // the copy disposed in finally.
-                Defis.ServiceClient.DefisServiceReference.DefiServerServiceLocalClient DefisLocal = Defis.ServiceClient.DefisServiceClientProvider.GetLocalDefisServiceClient("admin", passWordAdmin), DefisLocalT = DefisLocal;
+                // The client is this thread's own, and is disposed in finally.
+                Defis.ServiceClient.DefisServiceReference.DefiServerServiceLocalClient DefisLocal = Defis.ServiceClient.DefisServiceClientProvider.GetLocalDefisServiceClient("admin", passWordAdmin);
                 try
                 {
                     // A request is sent only on a usable channel. A Closing, Closed or Faulted
@@ -458,7 +457,7 @@ namespace Defis.Starter
                 }
                 finally
                 {
-                    if (DefisLocalT != null) (DefisLocalT as IDisposable).Dispose();
+                    if (DefisLocal != null) (DefisLocal as IDisposable).Dispose();
                 }
             }
             catch (Exception ex)
@@ -535,7 +534,7 @@ namespace Defis.Starter
                             minuteBackupPaidRecord = (int)configurationDefis.DBBackupPaidRecordMinute;
 
                         string passWordAdmin = cryptographyAlgo.Decrypt(EncryptedPassword);
-                        Defis.ServiceClient.DefisServiceReference.DefiServerServiceLocalClient DefisLocal = Defis.ServiceClient.DefisServiceClientProvider.GetLocalDefisServiceClient("admin", passWordAdmin), DefisLocalT = DefisLocal;
+                        Defis.ServiceClient.DefisServiceReference.DefiServerServiceLocalClient DefisLocal = Defis.ServiceClient.DefisServiceClientProvider.GetLocalDefisServiceClient("admin", passWordAdmin);
                         try
                         {
                             if ((DefisLocal.State != CommunicationState.Closing) && (DefisLocal.State != CommunicationState.Closed) && (DefisLocal.State != CommunicationState.Faulted))
@@ -600,7 +599,7 @@ namespace Defis.Starter
                         }
                         finally
                         {
-                            if (DefisLocalT != null) (DefisLocalT as IDisposable).Dispose();
+                            if (DefisLocal != null) (DefisLocal as IDisposable).Dispose();
                         }
                     }
                     #endregion
@@ -617,7 +616,7 @@ namespace Defis.Starter
                             minuteBackup = (int)configurationDefis.DBBackupMinute;
 
                         string passWordAdmin = cryptographyAlgo.Decrypt(EncryptedPassword);
-                        Defis.ServiceClient.DefisServiceReference.DefiServerServiceLocalClient DefisLocal = Defis.ServiceClient.DefisServiceClientProvider.GetLocalDefisServiceClient("admin", passWordAdmin), DefisLocalT = DefisLocal;
+                        Defis.ServiceClient.DefisServiceReference.DefiServerServiceLocalClient DefisLocal = Defis.ServiceClient.DefisServiceClientProvider.GetLocalDefisServiceClient("admin", passWordAdmin);
                         try
                         {
                             if ((DefisLocal.State != CommunicationState.Closing) && (DefisLocal.State != CommunicationState.Closed) && (DefisLocal.State != CommunicationState.Faulted))
@@ -685,7 +684,7 @@ namespace Defis.Starter
                         }
                         finally
                         {
-                            if (DefisLocalT != null) (DefisLocalT as IDisposable).Dispose();
+                            if (DefisLocal != null) (DefisLocal as IDisposable).Dispose();
                         }
                     }
                     #endregion
