@@ -37,7 +37,7 @@ namespace Defis.Starter
 		/// </summary>
 		private StreamWriter upgradeLog = new StreamWriter(ApplicationDeployment.CurrentDeployment.DataDirectory + "\\upgradeLog.txt");
 		private const string PasswordCryptographyKey = "RSA_KEY_XML_PLACEHOLDER";
-		private static RSA cryptographyAlgo = new RSA("RSA_KEY_XML_PLACEHOLDER");
+		private static RSA cryptographyAlgo = new RSA(PasswordCryptographyKey);
 		private string backupPathFilenameO;
 		private string oldVersionPostgres;
 		private string WorkingDirectory;
@@ -74,8 +74,7 @@ namespace Defis.Starter
 				ZipNewPostgres = ApplicationUpgradeZip[0].FullName;
 			}
 
-			RSA rsa = new RSA(PasswordCryptographyKey);
-			this.pwd = rsa.Decrypt("ENCRYPTED_PASSWORD_PLACEHOLDER");
+			this.pwd = cryptographyAlgo.Decrypt("ENCRYPTED_PASSWORD_PLACEHOLDER");
 		}
 
 		/// <summary>
