@@ -63,13 +63,13 @@ namespace Defis.Starter
             StartDBIfNeeded(eventLog);
 
                
-           bool enCours = false;
+           bool erreur = false;
 
  
 
-            string b = cryptographyAlgo.Decrypt("YOUR_ENCRYPTED_DB_PASSWORD");
+            string passWord = cryptographyAlgo.Decrypt("YOUR_ENCRYPTED_DB_PASSWORD");
 
-            NpgsqlConnection cnn = new NpgsqlConnection("Server=127.0.0.1;Port=5432;User Id=postgres;Password=" + b + ";Database=defis;");
+            NpgsqlConnection cnn = new NpgsqlConnection("Server=127.0.0.1;Port=5432;User Id=postgres;Password=" + passWord + ";Database=defis;");
             var db = new Defis.Server.defis(cnn);
             string oldVersion = null;
 
@@ -206,7 +206,7 @@ namespace Defis.Starter
 
                             // Signals a failure to the caller. break stops the loop, so later
                             // scripts never run on top of a failed one.
-                            enCours = true;
+                            erreur = true;
 
                             break;
                         }
@@ -219,7 +219,7 @@ namespace Defis.Starter
                 {
                     eventLog.Push(new DefisStarterEvent(DefisStarterEventType.Update, DateTime.Now, "ERREUR ProcessFiles", ex.Message, null));
                 }
-                enCours = true;
+                erreur = true;
             }
             finally
             {
@@ -236,7 +236,7 @@ namespace Defis.Starter
 
             }
 
-            return enCours;
+            return erreur;
         }
 
 
